@@ -302,16 +302,18 @@ namespace JVNetExtension {
 			return (null);
 		}
 
+		private static object logLock = new object();
+
 		public static void LogOutput(string message, FileMode mode)
 		{
-
-			FileStream f = new FileStream("C:\\\\jvExtError.log" ,mode, FileAccess.Write);
-			StreamWriter w = new StreamWriter(f);
-			w.WriteLine(DateTime.Now.ToString() + " " + message);
-			w.Flush();
-			w.Close();
-			f.Close();
-
+			lock (logLock) {
+				FileStream f = new FileStream("C:\\\\jvExtError.log" ,mode, FileAccess.Write);
+				StreamWriter w = new StreamWriter(f);
+				w.WriteLine(DateTime.Now.ToString() + " " + message);
+				w.Flush();
+				w.Close();
+				f.Close();
+			}
 		}
 
 
@@ -532,8 +534,19 @@ namespace JVNetExtension {
 					}					
 				}
 			}
+			private WebRequest createRequest(string uri) {
+				WebRequest req = WebRequest.Create(uri);
+				if (NetExtension.ProxyAddress != null && NetExtension.ProxyAddress.Length > 0) {
+					WebProxy proxy = new WebProxy(NetExtension.ProxyAddress);
+					if (NetExtension.ProxyUsername != null && NetExtension.ProxyUsername.Length > 0) {
+						proxy.Credentials = new NetworkCredential(NetExtension.ProxyUsername, NetExtension.ProxyPassword);
+					}
+					req.Proxy = proxy;
+				}
+				return req;
+			}
 			public bool sendRequestPost(string uri, string msg) {
-				WebRequest req = WebRequest.Create(uri);				
+				WebRequest req = createRequest(uri);				
 				try {
 					req.Method = "POST";
 					byte[] ar = System.Text.Encoding.Default.GetBytes(msg);
@@ -554,7 +567,7 @@ namespace JVNetExtension {
 				return true;
 			}
 			public bool sendRequest(string uri) {
-				WebRequest req = WebRequest.Create(uri);
+				WebRequest req = createRequest(uri);
 				try {
 					WebResponse res = req.GetResponse();
 					res.Close();					
