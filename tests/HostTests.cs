@@ -61,6 +61,19 @@ namespace JVNetExtension.Tests
 			return new WebClient().DownloadString("http://127.0.0.1:8080/" + path);
 		}
 
+		// A request as the front end hands on one from another machine.
+		public string FromAnotherMachine(string query) {
+			ProcessStartInfo info = new ProcessStartInfo("cgi-fcgi", "-bind -connect 127.0.0.1:8082") { UseShellExecute = false, RedirectStandardOutput = true };
+			info.EnvironmentVariables.Clear();
+			info.EnvironmentVariables["REMOTE_ADDR"] = "192.0.2.9";
+			info.EnvironmentVariables["REQUEST_METHOD"] = "GET";
+			info.EnvironmentVariables["SCRIPT_FILENAME"] = Path.Combine(Root, "src/webapp/jvsettings.axd");
+			info.EnvironmentVariables["SCRIPT_NAME"] = "/jvsettings.axd";
+			info.EnvironmentVariables["QUERY_STRING"] = query;
+			info.EnvironmentVariables["REQUEST_URI"] = "/jvsettings.axd" + (query.Length > 0 ? "?" + query : "");
+			return Process.Start(info).StandardOutput.ReadToEnd();
+		}
+
 		public void Dispose() {
 			Process.Start("kill", process.Id.ToString()).WaitForExit();
 			process.WaitForExit(30000);
@@ -110,6 +123,7 @@ namespace JVNetExtension.Tests
 		[Fact]
 		public void EachCallIsAnsweredAndSentByGetAsOneMessage() {
 			using (Host host = new Host()) {
+				Directory.CreateDirectory(Path.Combine(host.Run, "\\jv.properties"));	// the host can't write jv.properties
 				Assert.Contains("<EchoResult>hello</EchoResult>", host.Echo("hello"));
 				string message = host.WaitFor("HubbleMessage by GET:");
 				Assert.Matches(@"\nRequestMessage \(\d+\): <\?xml.*<s>hello</s></Echo></soap:Body></soap:Envelope>\n", message);
@@ -158,15 +172,19 @@ namespace JVNetExtension.Tests
 		[Fact]
 		public void SettingsHandlerPutsSettingsInForceSavesAndAnswersThem() {
 			using (Listener hubble = new Listener())
-			using (Host host = new Host()) {
+			using (Host host = new Host("ProxyPassword=ab=\n")) {
 				host.Get("jvsettings.axd?values=hubbleURLHUBBLEEQUALDELIMETER" + hubble.Url + "HUBBLEDELIMITERProxyUsername");
 				host.Echo("hello");
 				Assert.StartsWith("GET /Hubble/servlet/HttpListenerServlet?HubbleMessage=", hubble.Next());
 				Assert.Contains("hubbleURL=" + hubble.Url + "\n", host.Properties);
 				Assert.Contains("ProxyUsername=\n", host.Properties);
+				Assert.Contains("ProxyPassword=ab=\n", host.Properties);
 				string answer = host.Get("jvsettings.axd");
 				Assert.Contains("hubbleURLHUBBLEEQUALDELIMETER" + hubble.Url, answer);
 				Assert.Matches("ProxyUsernameHUBBLEEQUALDELIMETER(HUBBLEDELIMITER|$)", answer);
+				Assert.StartsWith("Status: 403", host.FromAnotherMachine("values=hubbleURLHUBBLEEQUALDELIMETERhttp://127.0.0.1:1"));
+				Assert.StartsWith("Status: 403", host.FromAnotherMachine(""));
+				Assert.Contains("hubbleURL=" + hubble.Url + "\n", host.Properties);
 			}
 		}
 

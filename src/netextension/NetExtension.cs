@@ -13,9 +13,14 @@ namespace JVNetExtension {
 		public static System.Collections.Hashtable stubProps = new System.Collections.Hashtable();
 		public void ProcessRequest(HttpContext context) {
 			try {
+				if (!context.Request.IsLocal) {	//settings are set and shown from this machine only
+					context.Response.StatusCode = 403;
+					return;
+				}
 				string RawUrl = context.Request.RawUrl;				
 				int index = RawUrl.IndexOf("?");
 				if (index >= 0) {
+					initialize();
 					string s = RawUrl.Substring(RawUrl.IndexOf("?"));
                     if (s.IndexOf("values=") >= 0) s = s.Substring(8);
                     string[] keyvaluepairs = tokenize(s, NetExtension.MessageDelimiter);
@@ -83,7 +88,7 @@ namespace JVNetExtension {
 				string[] vals = tokenize(comp, "=");
 				if (vals.Length > 1) { //could be just a key 
 					if (stubProps.Contains(vals[0])) stubProps.Remove(vals[0]);
-					stubProps.Add(vals[0], vals[1]);
+					stubProps.Add(vals[0], comp.Substring(vals[0].Length + 1));
 				}
 				else {
 					if (stubProps.Contains(vals[0])) stubProps.Remove(vals[0]);
@@ -171,7 +176,7 @@ namespace JVNetExtension {
 				try {
 					System.IO.File.Create(sysConfigURI + "\\jv.properties").Close();
 				}
-				catch (IOException e) {
+				catch (Exception e) {
 					writeDebug(e.Message);
 					Console.WriteLine(e.Message);
 				}
@@ -190,7 +195,7 @@ namespace JVNetExtension {
 					writer = new StreamWriter(sysConfigURI + "\\jv.properties");
 					writer.Write(s);
 				}
-				catch (IOException e) {
+				catch (Exception e) {
 					writeDebug(e.Message);
 					Console.WriteLine(e.Message);
 				}
@@ -549,6 +554,7 @@ namespace JVNetExtension {
 				WebRequest req = createRequest(uri);				
 				try {
 					req.Method = "POST";
+					req.ContentType = "application/x-www-form-urlencoded";
 					byte[] ar = System.Text.Encoding.Default.GetBytes(msg);
 					req.ContentLength = ar.Length;
 					Stream st = req.GetRequestStream();

@@ -1,5 +1,6 @@
 // Stand-in for the Hubble server, the maker's server that can't be had here. It listens on loopback at
-// /Hubble/servlet/HttpListenerServlet, takes HubbleMessage from the query (GET) or the form body (POST),
+// /Hubble/servlet/HttpListenerServlet, takes HubbleMessage from the query (GET) or the form body (POST, sent as
+// application/x-www-form-urlencoded, as a servlet's parameters are),
 // splits it on HUBBLEDELIMITER into the fields of NetExtension's package, prints them and answers 200.
 // Usage: mono Hubble.exe [port]   (8081 by default)
 using System;
@@ -20,7 +21,8 @@ class Hubble
 		while (true) {
 			HttpListenerContext context = listener.GetContext();
 			HttpListenerRequest req = context.Request;
-			string form = req.HttpMethod == "POST" ? new StreamReader(req.InputStream).ReadToEnd() : req.RawUrl.Substring(req.RawUrl.IndexOf('?') + 1);
+			string form = req.HttpMethod != "POST" ? req.RawUrl.Substring(req.RawUrl.IndexOf('?') + 1)
+				: req.ContentType != null && req.ContentType.StartsWith("application/x-www-form-urlencoded") ? new StreamReader(req.InputStream).ReadToEnd() : "";
 			string message = HttpUtility.ParseQueryString(form)["HubbleMessage"];
 			context.Response.StatusCode = message == null ? 400 : 200;
 			context.Response.Close();
