@@ -495,13 +495,13 @@ namespace JVNetExtension {
 				writer.Flush();
 			}
 		private class Send {
-			private string ret = "";
-			public Send(string ret) {
-				this.ret = ret;
+			private string message = "";
+			public Send(string message) {
+				this.message = message;
 			}
 			public void sendRequestToJV() {
-				string encoded = HttpUtility.UrlEncode(ret);
-				if (ret.Length < 1000) {
+				string encoded = HttpUtility.UrlEncode(message);
+				if (message.Length < 1000) {
 					string uri = NetExtension.ServerURL + "/Hubble/servlet/HttpListenerServlet?HubbleMessage=" + encoded;
 					StubHandler.writeDebug(uri);
 					if (!sendRequest(uri)) {
