@@ -21,7 +21,7 @@ namespace JVNetExtension {
 				int index = RawUrl.IndexOf("?");
 				if (index >= 0) {
 					initialize();
-					string s = RawUrl.Substring(RawUrl.IndexOf("?"));
+					string s = RawUrl.Substring(index);
                     if (s.IndexOf("values=") >= 0) s = s.Substring(8);
                     string[] keyvaluepairs = tokenize(s, NetExtension.MessageDelimiter);
 					for (int i = 0; i < keyvaluepairs.Length; i++) {
@@ -34,7 +34,7 @@ namespace JVNetExtension {
 						if (keyvalue.Length > 1) {  //may be just a key
 							val = keyvalue[1];
 						}
-						if (stubProps.Contains(keyvalue[0])) stubProps.Remove(keyvalue[0]);
+						if (stubProps.Contains(key)) stubProps.Remove(key);
 						stubProps.Add(key, val);
 					}
 					saveProps();
@@ -73,7 +73,7 @@ namespace JVNetExtension {
 			if (NetExtension.hubbleFailOverURL2 == null) {
 				NetExtension.hubbleFailOverURL2 = "";
 			}
-			NetExtension.ProxyAddress = ((string) stubProps["ProxyAddress"]) != null ? (string) stubProps["ProxyAddress"] : "";			
+			NetExtension.ProxyAddress = stubProps["ProxyAddress"] != null ? (string) stubProps["ProxyAddress"] : "";			
 			NetExtension.ProxyUsername = (string) stubProps["ProxyUsername"];			
 			NetExtension.ProxyPassword = (string) stubProps["ProxyPassword"];			
 			NetExtension.MaxMsgSize = (string) stubProps["maxMessageSize"];
@@ -149,12 +149,10 @@ namespace JVNetExtension {
 			if (src.EndsWith(del)) src = src.Substring(0, src.Length - del.Length);
 			System.Collections.ArrayList l = new System.Collections.ArrayList();
 			if (src.IndexOf(del) < 0) {
-				string[] src2 = new string[1];
-				src2[0] = src;
-				return src2;
+				return new string[] { src };
 			}
 			while (true) {
-				string val = src.Substring(0, (src.IndexOf(del)));
+				string val = src.Substring(0, src.IndexOf(del));
 				l.Add(val);				
 				src = src.Substring(val.Length + del.Length);
 				if (src.IndexOf(del) < 0) {					
@@ -439,8 +437,7 @@ namespace JVNetExtension {
 			IEnumerator e = headers.GetEnumerator();
 			LogOutput("header ", FileMode.Append);
 			while (e.MoveNext()) {				
-				string t = e.Current + CommaDelimiter;
-				s += t;
+				s += e.Current + CommaDelimiter;
 				LogOutput(s, FileMode.Append);
 			}
 			return s;
@@ -477,8 +474,7 @@ namespace JVNetExtension {
 		private string getMessage(SoapMessage message) {
 			Stream stream = message.Stream;			
 			TextReader reader = new StreamReader(stream);
-			string t = reader.ReadToEnd();
-			return t;
+			return reader.ReadToEnd();
 		}
 		
 		private string getMethodInfo(SoapMessage message) {
