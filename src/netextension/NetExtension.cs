@@ -19,8 +19,8 @@ namespace JVNetExtension {
 				}
 				string RawUrl = context.Request.RawUrl;				
 				int index = RawUrl.IndexOf("?");
+				initialize();
 				if (index >= 0) {
-					initialize();
 					string s = RawUrl.Substring(index);
                     if (s.IndexOf("values=") >= 0) s = s.Substring(8);
                     string[] keyvaluepairs = tokenize(s, NetExtension.MessageDelimiter);
@@ -40,7 +40,6 @@ namespace JVNetExtension {
 					saveProps();
 				}
 				else {
-					initialize();
 					string w = "";
 					IEnumerator keys = stubProps.Keys.GetEnumerator();
 					bool more = keys.MoveNext();
